@@ -199,7 +199,11 @@ namespace MicNotesSetup {
                 // An AbandonedMutexException still grants ownership, so execution continues here
                 // and the mutex is released normally after Run.
                 Application root = new Application();
-                Setup setup = new Setup();
+                // --uninstall <folder>, --preview and --preview-failure pick the other modes.
+                Setup setup = args.Length > 1 && args[0] == "--uninstall" ? new Setup(PreviewMode.None, args[1])
+                    : args.Length > 0 && args[0] == "--preview" ? new Setup(PreviewMode.All)
+                    : args.Length > 0 && args[0] == "--preview-failure" ? new Setup(PreviewMode.Failure)
+                    : new Setup();
                 // Run blocks until the window closes; the mutex stays owned for the whole session
                 // of the window.
                 root.Run(setup.window);

@@ -19,6 +19,7 @@ namespace MicNotesEngine {
         private const string AppKey = "f0c325d6-a4ad-5668-9005-076d54ff3fae";
         private const string AppExe = "MicNotes.exe";
         private const string UninstallExe = "Uninstall MicNotes.exe";
+        private const string SoftwareKey = @"Software\" + AppKey;
         private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + AppKey;
 
         private static int Main() {
@@ -50,7 +51,7 @@ namespace MicNotesEngine {
             File.Copy(self, Path.Combine(directory, AppExe), true);
             File.Copy(self, Path.Combine(directory, UninstallExe), true);
             Log(logPath, "stage 90  Files in place");
-            using (RegistryKey app = Registry.CurrentUser.CreateSubKey(@"Software\" + AppKey))
+            using (RegistryKey app = Registry.CurrentUser.CreateSubKey(SoftwareKey))
                 app.SetValue("InstallLocation", directory);
             using (RegistryKey entry = Registry.CurrentUser.CreateSubKey(UninstallKey))
                 entry.SetValue("DisplayVersion", typeof(Program).Assembly.GetName().Version.ToString());
@@ -67,7 +68,7 @@ namespace MicNotesEngine {
             File.Delete(Path.Combine(directory, AppExe));
             File.Delete(Path.Combine(directory, UninstallExe));
             File.Delete(ShortcutPath());
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\" + AppKey, false);
+            Registry.CurrentUser.DeleteSubKeyTree(SoftwareKey, false);
             Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
             if (Directory.Exists(directory) && Directory.GetFileSystemEntries(directory).Length == 0)
                 Directory.Delete(directory);

@@ -28,16 +28,12 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Xml.Linq;
 using Microsoft.Win32;
-using WpfCanvas = System.Windows.Controls.Canvas;
 using WpfFontFamily = System.Windows.Media.FontFamily;
 using WpfGeometry = System.Windows.Media.Geometry;
 using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfRoutedEventArgs = System.Windows.RoutedEventArgs;
 using WpfSize = System.Windows.Size;
-using WpfTextBrush = System.Windows.Media.Brush;
-using WpfTextBrushes = System.Windows.Media.Brushes;
-using WpfUIElement = System.Windows.UIElement;
 
 namespace MicNotesSetup {
     /// <summary>
@@ -189,7 +185,7 @@ namespace MicNotesSetup {
             ComboBox previewSelector = Find<ComboBox>("PreviewSelector");
             // A left press in the top 32 pixels of the surface drags the window, except when the
             // press lands on the preview selector.
-            Find<WpfCanvas>("Surface").MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e) {
+            Find<Canvas>("Surface").MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e) {
                 if (e.GetPosition(window).Y < 32 && !previewSelector.IsMouseOver) window.DragMove();
             };
             // The failure preview wires nothing else, so only Close and OpenLog are active on that
@@ -209,7 +205,7 @@ namespace MicNotesSetup {
             // clipped text; it reruns when either element changes size.
             SizeChangedEventHandler fitPath = delegate {
                 pathViewport.OpacityMask = pathLabel.ActualWidth > pathViewport.ActualWidth
-                    ? (WpfTextBrush)window.Resources["DirectoryFade"] : null;
+                    ? (Brush)window.Resources["DirectoryFade"] : null;
             };
             pathLabel.SizeChanged += fitPath;
             pathViewport.SizeChanged += fitPath;
@@ -426,7 +422,7 @@ namespace MicNotesSetup {
                 // yields its paths.
                 foreach (XElement item in root.Descendants(root.Name.Namespace + "path")) {
                     string color = (string)item.Attribute("fill");
-                    drawing.Children.Add(new GeometryDrawing((WpfTextBrush)converter.ConvertFromInvariantString(color), null, WpfGeometry.Parse((string)item.Attribute("d"))));
+                    drawing.Children.Add(new GeometryDrawing((Brush)converter.ConvertFromInvariantString(color), null, WpfGeometry.Parse((string)item.Attribute("d"))));
                 }
             }
             return new DrawingImage(drawing);
@@ -540,9 +536,9 @@ namespace MicNotesSetup {
         private void ResetProgress(bool removing) {
             progressDisplayHeld = false;
             SetOperation(removing);
-            Find<Border>("ProgressFill").Background = (WpfTextBrush)window.Resources["PrimaryBrush"];
+            Find<Border>("ProgressFill").Background = (Brush)window.Resources["PrimaryBrush"];
             Text("Percent").Visibility = Visibility.Visible;
-            Find<WpfUIElement>("Failure").Visibility = Visibility.Collapsed;
+            Find<UIElement>("Failure").Visibility = Visibility.Collapsed;
             SetProgress(removing ? 100 : 0, false);
         }
 
@@ -668,16 +664,16 @@ namespace MicNotesSetup {
         private void SetChoice(bool value) {
             if (uninstallChoice) {
                 keepData = value;
-                Button("Remove").Background = (WpfTextBrush)window.Resources[value ? "PrimaryBrush" : "FailureBrush"];
+                Button("Remove").Background = (Brush)window.Resources[value ? "PrimaryBrush" : "FailureBrush"];
             } else {
                 shortcut = value;
             }
             Text("ShortcutValue").Text = Text(value ? "YesLabel" : "NoLabel").Text;
-            Find<WpfUIElement>("YesMark").Visibility = value ? Visibility.Visible : Visibility.Hidden;
-            Find<WpfUIElement>("NoMark").Visibility = value ? Visibility.Hidden : Visibility.Visible;
-            WpfTextBrush selected = (WpfTextBrush)new BrushConverter().ConvertFromInvariantString("#F0EEE6");
-            Button("ShortcutYes").Background = value ? selected : WpfTextBrushes.Transparent;
-            Button("ShortcutNo").Background = value ? WpfTextBrushes.Transparent : selected;
+            Find<UIElement>("YesMark").Visibility = value ? Visibility.Visible : Visibility.Hidden;
+            Find<UIElement>("NoMark").Visibility = value ? Visibility.Hidden : Visibility.Visible;
+            Brush selected = (Brush)new BrushConverter().ConvertFromInvariantString("#F0EEE6");
+            Button("ShortcutYes").Background = value ? selected : Brushes.Transparent;
+            Button("ShortcutNo").Background = value ? Brushes.Transparent : selected;
             Popup popup = Find<Popup>("ShortcutMenu");
             // Picking from the open menu closes it and returns focus to its trigger; the call from
             // Show finds it closed and changes nothing.
@@ -914,9 +910,9 @@ namespace MicNotesSetup {
             double width = fill.Width;
             fill.BeginAnimation(FrameworkElement.WidthProperty, null);
             fill.Width = width;
-            fill.Background = (WpfTextBrush)window.Resources["FailureBrush"];
+            fill.Background = (Brush)window.Resources["FailureBrush"];
             Text("Percent").Visibility = Visibility.Collapsed;
-            Find<WpfUIElement>("Failure").Visibility = Visibility.Visible;
+            Find<UIElement>("Failure").Visibility = Visibility.Visible;
         }
 
         /// <summary>
